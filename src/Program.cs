@@ -21,7 +21,7 @@ builder.Logging.AddOpenTelemetry(options =>
     options.SetResourceBuilder(ResourceBuilder.CreateDefault().AddService(serviceName: builder.Environment.ApplicationName, serviceVersion: "7.0.0"));
     options.AddConsoleExporter();
 });
-builder.Services.AddOpenTelemetryTracing(options =>
+builder.Services.AddOpenTelemetry().WithTracing(options =>
 {
     // Must match the ActivitySource name exactly; spans from sources not added here are never
     // recorded, and StartActivity then returns null.
@@ -39,7 +39,7 @@ builder.Services.AddOpenTelemetryTracing(options =>
         otlpOptions.Endpoint = new Uri("http://localhost:4318/v1/traces");
     });
 });
-builder.Services.AddOpenTelemetryMetrics(options =>
+builder.Services.AddOpenTelemetry().WithMetrics(options =>
 {
     // Must match the Meter name exactly, or greeting.count, sample.histogram and the thread gauge
     // are never exported.
