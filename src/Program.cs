@@ -26,6 +26,8 @@ builder.Services.AddOpenTelemetry().WithTracing(options =>
     // Must match the ActivitySource name exactly; spans from sources not added here are never
     // recorded, and StartActivity then returns null.
     options.AddSource("GreeterActivitySource");
+    // The request activity above each greeting is not recorded, so a parent-based sampler drops it.
+    options.SetSampler(new AlwaysOnSampler());
     options.AddConsoleExporter();
     options.AddOtlpExporter(otlpOptions =>
     {
@@ -44,7 +46,7 @@ builder.Services.AddOpenTelemetry().WithMetrics(options =>
     // Must match the Meter name exactly, or greeting.count, sample.histogram and the thread gauge
     // are never exported.
     options.AddMeter("GreeterMeter");
-    options.AddConsoleExporter((exporterOptions, metricReaderOptions) =>
+    options.AddConsoleExporter("metrics", (exporterOptions, metricReaderOptions) =>
     {
         exporterOptions.Targets = ConsoleExporterOutputTargets.Debug;
         // Metrics reach the console every 5 seconds, written to the Debug output rather than
