@@ -26,7 +26,7 @@ builder.Services.AddOpenTelemetry().WithTracing(options =>
     // Must match the ActivitySource name exactly; spans from sources not added here are never
     // recorded, and StartActivity then returns null.
     options.AddSource("GreeterActivitySource");
-    // The request activity above each greeting is not recorded, so a parent-based sampler drops it.
+    // The default sampler drops spans whose parent, here the request activity, is not recorded.
     options.SetSampler(new AlwaysOnSampler());
     options.AddConsoleExporter();
     options.AddOtlpExporter(otlpOptions =>
